@@ -52,7 +52,6 @@ namespace BepInEx.Configuration {
 	public abstract class ConfigEntryBase {
 		public string Section { get; protected set; }
 		public string Key { get; protected set; }
-		public object DefaultValue { get; protected set; }
 		public ConfigDescription Description { get; protected set; }
 		public abstract object BoxedValue { get; set; }
 	}
@@ -63,7 +62,6 @@ namespace BepInEx.Configuration {
 		internal ConfigEntry(string section, string key, T defaultValue, ConfigDescription description) {
 			Section = section;
 			Key = key;
-			DefaultValue = defaultValue;
 			Description = description;
 			value = defaultValue;
 		}

@@ -24,6 +24,9 @@ namespace UnityEngine {
 
 		// Runs OnDestroy and leaves the object, its components and its children gone.
 		public static void Destroy(Object obj) {
+			if (obj.destroyed) {
+				return;
+			}
 			if (obj is GameObject gameObject) {
 				foreach (GameObject child in GameObject.live.Where(g => g.transform.parent == gameObject.transform).ToList()) {
 					Destroy(child);
