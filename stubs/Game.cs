@@ -328,11 +328,16 @@ public class Projectile : MonoBehaviour {
 		transform.position = to;
 		Collider first = null;
 		Vector3 firstPoint = to;
+		float nearest = float.MaxValue;
 		foreach (Collider collider in FindObjectsOfType<Collider>()) {
-			if (collider.gameObject.activeInHierarchy && (s_rayMaskSolids & (1 << collider.gameObject.layer)) != 0 && collider.Reach(from, to, out Vector3 point)
-				&& (first == null || Vector3.Distance(from, point) < Vector3.Distance(from, firstPoint))) {
+			if (!collider.gameObject.activeInHierarchy || (s_rayMaskSolids & (1 << collider.gameObject.layer)) == 0 || !collider.Reach(from, to, out Vector3 point)) {
+				continue;
+			}
+			float distance = Vector3.Distance(from, point);
+			if (distance < nearest) {
 				first = collider;
 				firstPoint = point;
+				nearest = distance;
 			}
 		}
 		if (first != null) {

@@ -160,9 +160,7 @@ public class LineTests : World {
 			take();
 			Engine.Frames(.2f);
 			Assert.Equal(20f, LineLength, 3);
-			Menu.visible = Console.visible = InventoryGui.visible = TextInput.visible = false;
-			Chat.instance = null;
-			Minimap.instance = null;
+			ClearFocus();
 		}
 	}
 

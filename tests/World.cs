@@ -13,6 +13,7 @@ namespace Tests;
 
 // The example's small world, with the plugin loaded as the loader loads it; all of it is destroyed after each test.
 public abstract class World : IDisposable {
+	private readonly TextWriter output = System.Console.Out;
 	protected readonly StringWriter log = new StringWriter();
 	protected readonly ObjectDB db;
 	protected readonly Player player;
@@ -23,9 +24,7 @@ public abstract class World : IDisposable {
 		System.Console.SetOut(log);
 		ZInput.Held.Clear();
 		Input.Held.Clear();
-		Menu.visible = Console.visible = InventoryGui.visible = TextInput.visible = false;
-		Chat.instance = null;
-		Minimap.instance = null;
+		ClearFocus();
 		ZoneSystem.instance = null;
 		ZNetScene.instance = null;
 		db = new GameObject("ObjectDB").AddComponent<ObjectDB>();
@@ -42,7 +41,14 @@ public abstract class World : IDisposable {
 
 	public void Dispose() {
 		Engine.Reset();
-		System.Console.SetOut(new StreamWriter(System.Console.OpenStandardOutput()) { AutoFlush = true });
+		System.Console.SetOut(output);
+	}
+
+	// No menu, console, inventory, text input, chat or large map has the focus.
+	protected static void ClearFocus() {
+		Menu.visible = Console.visible = InventoryGui.visible = TextInput.visible = false;
+		Chat.instance = null;
+		Minimap.instance = null;
 	}
 
 	protected static float LineLength => Traverse.Create(typeof(Tether)).Field<float>("lineLength").Value;
