@@ -76,7 +76,7 @@ namespace HarpoonHookshot
         }
         internal static bool IsPlayerTarget(GameObject? hit)
         {
-            Character character = hit != null ? hit.GetComponentInParent<Character>() : null!;
+            Character? character = hit != null ? hit.GetComponentInParent<Character>() : null;
             return character != null && character.IsPlayer();
         }
         internal static void Begin(Player player, GameObject hit, Vector3 point, Collider collider)
@@ -118,7 +118,7 @@ namespace HarpoonHookshot
             IsActive = true;
             StyleLine();
             if (HarpoonHookshotPlugin.Feather.Value) FeatherFall.Begin(player);
-            HarpoonHookshotPlugin.Log.LogInfo((object)("HarpoonHookshot hooked " + label + (pullSelf ? " (swing)" : " (pull)") + " at " + range.ToString("0.0") + " m."));
+            HarpoonHookshotPlugin.Log.LogInfo("HarpoonHookshot hooked " + label + (pullSelf ? " (swing)" : " (pull)") + " at " + range.ToString("0.0") + " m.");
             HarpoonHookshotPlugin.Say(player, (pullSelf ? "Swinging to " : "Hooked ") + label + ".");
         }
         internal static void Tick(float dt)
@@ -142,7 +142,7 @@ namespace HarpoonHookshot
                 Release("The line will not pull underwater.");
                 return;
             }
-            if (attacker!.IsDead() || attacker.IsTeleporting() || attacker.InCutscene()) { Release(null); return; }
+            if (attacker.IsDead() || attacker.IsTeleporting() || attacker.InCutscene()) { Release(null); return; }
             if (pullSelf && attacker.IsAttached())
             {
                 Release("Let go.");
@@ -169,7 +169,7 @@ namespace HarpoonHookshot
             if (!pullSelf && claimed && age > 1.5f && view != null && view.IsValid() && !view.IsOwner())
             {
                 pullSelf = true;
-                HarpoonHookshotPlugin.Say(attacker!, "Swinging to " + label + ".");
+                HarpoonHookshotPlugin.Say(attacker, "Swinging to " + label + ".");
             }
             // Stamina is spent only while the line is taut, with 0.15 m of slack allowed before it
             // counts.
@@ -240,8 +240,8 @@ namespace HarpoonHookshot
             FeatherFall.LineEnded();
             if (!string.IsNullOrEmpty(message))
             {
-                HarpoonHookshotPlugin.Log.LogInfo((object)("HarpoonHookshot " + message));
-                HarpoonHookshotPlugin.Say(player, message!);
+                HarpoonHookshotPlugin.Log.LogInfo("HarpoonHookshot " + message);
+                HarpoonHookshotPlugin.Say(player, message);
             }
         }
         static void Clear()
@@ -282,14 +282,14 @@ namespace HarpoonHookshot
         {
             float drain = HarpoonHookshotPlugin.StaminaDrain.Value;
             if (drain <= 0f || attacker == null) return;
-            if (HarpoonHookshotPlugin.FreeWinchOnShip.Value && !pullSelf && attacker!.IsAttachedToShip()) return;
+            if (HarpoonHookshotPlugin.FreeWinchOnShip.Value && !pullSelf && attacker.IsAttachedToShip()) return;
             float loss = drain * dt;
-            if (!attacker!.HaveStamina(loss))
+            if (!attacker.HaveStamina(loss))
             {
                 Release("Too tired. The line slips.");
                 return;
             }
-            attacker!.UseStamina(loss);
+            attacker.UseStamina(loss);
         }
         static Vector3 AnchorPoint()
         {
@@ -297,10 +297,10 @@ namespace HarpoonHookshot
         }
         static Vector3 HandPoint()
         {
-            VisEquipment? visual = attacker != null ? attacker!.GetVisEquipment() : null;
+            VisEquipment? visual = attacker != null ? attacker.GetVisEquipment() : null;
             if (visual != null && visual.m_leftHand != null && visual.m_leftHand.gameObject.activeInHierarchy)
                 return visual.m_leftHand.position;
-            return attacker != null ? attacker!.transform.position + Vector3.up * 1.2f : Vector3.zero;
+            return attacker != null ? attacker.transform.position + Vector3.up * 1.2f : Vector3.zero;
         }
         static bool BelowWater(Vector3 point)
         {
