@@ -15,7 +15,7 @@ internal static partial class FeatherFall {
 	internal static void Begin(Player player) {
 		lineOut = true;
 		groundTime = 0f;
-		if (player == null || !Ensure(out StatusEffect unused)) {
+		if (player == null || !Ensure(out _)) {
 			return;
 		}
 

@@ -69,7 +69,7 @@ internal static class Projectile_FixedUpdate_HarpoonHookshotItems {
 		}
 
 		int original = (int)maskField.GetValue(null);
-		int bit = LayerMask.GetMask(new string[] { "item" });
+		int bit = LayerMask.GetMask("item");
 		// If the item layer is already in the mask, nothing is changed and nothing needs
 		// restoring.
 		if ((original & bit) != 0) {

@@ -126,8 +126,8 @@ namespace HarpoonHookshot
             if (!IsActive) return;
             age += dt;
             if (!StillThere()) { Release("The line goes slack."); return; }
-            Vector3 a = AnchorPoint();
-            float range = Vector3.Distance(attacker!.transform.position, a);
+            Vector3 anchorPoint = AnchorPoint();
+            float range = Vector3.Distance(attacker!.transform.position, anchorPoint);
             if (!float.IsFinite(range)) { Release(null); return; }
             // The line snaps when it is stretched BreakExtra past its current length, or past the
             // absolute MaxDistance plus BreakExtra.
@@ -137,7 +137,7 @@ namespace HarpoonHookshot
                 Release("The line snaps.");
                 return;
             }
-            if (pullSelf && !HarpoonHookshotPlugin.PullUnderwater.Value && BelowWater(a))
+            if (pullSelf && !HarpoonHookshotPlugin.PullUnderwater.Value && BelowWater(anchorPoint))
             {
                 Release("The line will not pull underwater.");
                 return;
@@ -217,15 +217,15 @@ namespace HarpoonHookshot
             if (line == null) return;
             if (!IsActive || !StillThere()) { line.enabled = false; return; }
             Vector3 hand = HandPoint();
-            Vector3 a = AnchorPoint();
-            Vector3 middle = (hand + a) * .5f;
+            Vector3 anchorPoint = AnchorPoint();
+            Vector3 middle = (hand + anchorPoint) * .5f;
             // Slack lets the rope hang, up to 3 m. For example, 2 m of slack lowers the midpoint
             // by 0.9 m.
-            float sag = Mathf.Clamp(lineLength - Vector3.Distance(hand, a), 0f, 3f);
+            float sag = Mathf.Clamp(lineLength - Vector3.Distance(hand, anchorPoint), 0f, 3f);
             middle.y -= sag * .45f;
             line.SetPosition(0, hand);
             line.SetPosition(1, middle);
-            line.SetPosition(2, a);
+            line.SetPosition(2, anchorPoint);
             line.enabled = true;
         }
         internal static void Release(string? message)
