@@ -1,5 +1,5 @@
 // Stand-in for the game's own classes (global namespace): only the members that src/, the example and the
-// tests call, doing plainly what the jobs need. Not the game: there is no network, no UI and no combat.
+// tests call, doing plainly what the plugin needs. Not the game: there is no network, no UI and no combat.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

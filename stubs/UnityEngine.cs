@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine: only the members that src/, the example and the tests call, doing plainly
-// what the jobs need. Not Unity: nothing is drawn, and the physics moves bodies by their velocity alone.
+// what the plugin needs. Not Unity: nothing is drawn, and the physics moves bodies by their velocity alone.
 using System;
 using System.Collections.Generic;
 using System.Linq;
