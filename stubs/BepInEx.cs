@@ -10,15 +10,9 @@ using UnityEngine;
 namespace BepInEx {
 	[AttributeUsage(AttributeTargets.Class)]
 	public class BepInPlugin : Attribute {
-		public BepInPlugin(string GUID, string Name, string Version) {
-			this.GUID = GUID;
-			this.Name = Name;
-			this.Version = Version;
-		}
+		public BepInPlugin(string GUID, string Name, string Version) => this.Name = Name;
 
-		public string GUID { get; }
 		public string Name { get; }
-		public string Version { get; }
 	}
 
 	public abstract class BaseUnityPlugin : MonoBehaviour {
@@ -87,12 +81,8 @@ namespace BepInEx.Configuration {
 	}
 
 	public class ConfigDescription {
-		public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) {
-			Description = description;
-			AcceptableValues = acceptableValues;
-		}
+		public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) => AcceptableValues = acceptableValues;
 
-		public string Description { get; }
 		public AcceptableValueBase AcceptableValues { get; }
 	}
 

@@ -20,7 +20,7 @@ namespace UnityEngine {
 
 		public static T Instantiate<T>(T original) where T : ScriptableObject => (T)original.MemberwiseClone();
 
-		public static T[] FindObjectsOfType<T>() => GameObject.live.ToArray().SelectMany(g => g.components.OfType<T>()).ToArray();
+		public static T[] FindObjectsOfType<T>() => GameObject.live.SelectMany(g => g.components.OfType<T>()).ToArray();
 
 		// Runs OnDestroy and leaves the object, its components and its children gone.
 		public static void Destroy(Object obj) {
@@ -314,9 +314,7 @@ namespace UnityEngine {
 		// Destroys every object, so that the next world starts empty.
 		public static void Reset() {
 			foreach (GameObject gameObject in GameObject.live.ToList()) {
-				if (!gameObject.destroyed) {
-					Object.Destroy(gameObject);
-				}
+				Object.Destroy(gameObject);
 			}
 		}
 
