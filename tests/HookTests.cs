@@ -30,7 +30,7 @@ public class HookTests : World {
 
 		Assert.False(Tether.IsActive);
 		Assert.Equal("Hooked Target.", player.m_lastMessage);
-		Assert.Null(player.GetSEMan().GetStatusEffect("HarpoonHookshotFeather".GetStableHashCode()));
+		Assert.Null(player.GetSEMan().GetStatusEffect(Feather));
 		Assert.Equal(new[] { "other" }, Harmony.GetPatchInfo(setup).Owners);
 		other.UnpatchAll("other");
 	}
@@ -69,8 +69,8 @@ public class HookTests : World {
 		Assert.True(Tether.IsActive);
 		Assert.Equal(20f, LineLength, 3);
 		Assert.Equal("Hooked Target.", player.m_lastMessage);
-		Assert.Null(boar.GetSEMan().GetStatusEffect("Harpooned".GetStableHashCode()));
-		Assert.Equal("Harpooned".GetStableHashCode(), Traverse.Create(projectile).Field<int>("m_statusEffectHash").Value);
+		Assert.Null(boar.GetSEMan().GetStatusEffect(Harpooned));
+		Assert.Equal(Harpooned, Traverse.Create(projectile).Field<int>("m_statusEffectHash").Value);
 	}
 
 	[Theory]
@@ -157,20 +157,19 @@ public class HookTests : World {
 	[Fact]
 	public void A_player_target_keeps_the_games_rope_unless_switched_off_or_filtered_out() {
 		var other = NewPlayer("Other", 20f);
-		int harpooned = "Harpooned".GetStableHashCode();
 		Hook();
 		Assert.False(Tether.IsActive);
-		Assert.True(other.GetSEMan().HaveStatusEffect(harpooned));
+		Assert.True(other.GetSEMan().HaveStatusEffect(Harpooned));
 
-		other.GetSEMan().RemoveStatusEffect(harpooned);
+		other.GetSEMan().RemoveStatusEffect(Harpooned);
 		Set("2 - Targets", "Prefab blacklist", "Other");
 		Hook();
-		Assert.False(other.GetSEMan().HaveStatusEffect(harpooned));
+		Assert.False(other.GetSEMan().HaveStatusEffect(Harpooned));
 
 		Set("2 - Targets", "Prefab blacklist", "");
 		Set("2 - Targets", "Players", false);
 		Hook();
-		Assert.False(other.GetSEMan().HaveStatusEffect(harpooned));
+		Assert.False(other.GetSEMan().HaveStatusEffect(Harpooned));
 	}
 
 	[Fact]
@@ -203,7 +202,7 @@ public class HookTests : World {
 		Assert.False(Tether.IsActive);
 		Hook();
 		Assert.False(Tether.IsActive);
-		Assert.True(boar.GetSEMan().HaveStatusEffect("Harpooned".GetStableHashCode()));
+		Assert.True(boar.GetSEMan().HaveStatusEffect(Harpooned));
 	}
 }
 

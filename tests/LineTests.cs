@@ -8,9 +8,6 @@ using Object = UnityEngine.Object;
 namespace Tests;
 
 public class LineTests : World {
-	private static readonly int Feather = "HarpoonHookshotFeather".GetStableHashCode();
-	private static readonly int Harpooned = "Harpooned".GetStableHashCode();
-
 	private static LineRenderer Line => Object.FindObjectsOfType<LineRenderer>().First(l => l.name == "HarpoonHookshotLine");
 
 	// The pull speed for a body hooked at 20 m and moved the given distance farther: 6 per metre of stretch, at most 12.

@@ -13,6 +13,9 @@ namespace Tests;
 
 // The example's small world, with the plugin loaded as the loader loads it; all of it is destroyed after each test.
 public abstract class World : IDisposable {
+	protected static readonly int Feather = "HarpoonHookshotFeather".GetStableHashCode();
+	protected static readonly int Harpooned = "Harpooned".GetStableHashCode();
+
 	private readonly TextWriter output = System.Console.Out;
 	protected readonly StringWriter log = new StringWriter();
 	protected readonly ObjectDB db;
